@@ -22,14 +22,14 @@ static class CalendarShare {
         }
 
         try {
-            return ShowCalendarFile(args[0], args[1]);
+            return ShareCalendarFile(args[0], args[1]);
         } catch (Exception error) {
             Console.Error.WriteLine(error);
             return 1;
         }
     }
 
-    private static int ShowCalendarFile(string path, string failureMessage) {
+    private static int ShareCalendarFile(string path, string failureMessage) {
         StorageFile file = null;
         bool ready = false;
         // An invisible one-pixel window exists only to own the share dialog.
