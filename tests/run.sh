@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds CalendarShare and runs the real executable under Xvfb once for each job.
+# Builds CalendarShare and runs the real executable under Xvfb once for each case.
 cd "$(dirname "$0")/.." || exit 1
 dotnet build src -nologo -v q || exit 1
 dir="$(mktemp -d)/with space"
@@ -15,13 +15,13 @@ check() {
 
 printf 'BEGIN:VCALENDAR\r\nVERSION:2.0\r\nEND:VCALENDAR\r\n' >"$dir/Team Meeting.ics"
 run "$dir/Team Meeting.ics" "Could not share"
-check "job 1: shares the file" '[ $code = 0 ] && [ "$(cat "$dir/out")" = READY ] && grep -qxF "Shared Team Meeting: $dir/Team Meeting.ics" "$dir/err"'
+check "shares the file" '[ $code = 0 ] && [ "$(cat "$dir/out")" = READY ] && grep -qxF "Shared Team Meeting: $dir/Team Meeting.ics" "$dir/err"'
 
 run "$dir/Team Meeting.ics"
-check "job 2: wrong argument count" '[ $code = 2 ]'
+check "wrong argument count" '[ $code = 2 ]'
 
 run "$dir/missing.ics" "Could not share"
-check "job 3: a file that cannot be opened" '[ $code = 1 ] && ! grep -q READY "$dir/out" && grep -q FileNotFoundException "$dir/err"'
+check "a file that cannot be opened" '[ $code = 1 ] && ! grep -q READY "$dir/out" && grep -q FileNotFoundException "$dir/err"'
 
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
